@@ -39,7 +39,7 @@ namespace usaconv2
 			string pszDirectory_Watermark = AppDomain.CurrentDomain.BaseDirectory;
 			// The watermark folder is created up front so both watermark controls always get an
 			// existing directory.
-			pszDirectory_Watermark += @"\#Data\Watermark";
+			pszDirectory_Watermark = Path.Combine(pszDirectory_Watermark, "#Data", "Watermark");
 			bool r = Directory.Exists(pszDirectory_Watermark);
 			if (r == false) {
 				Directory.CreateDirectory(pszDirectory_Watermark);

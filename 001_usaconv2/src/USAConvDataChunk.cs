@@ -16,6 +16,12 @@ namespace usaconv2 {
 		public const int TYPE_MultipleMaidsFace = 6;
 		public const int TYPE_StudioExXML = 7;
 		
+		//Data types picked up by USAConvPNGFile 
+		public enum EUSAConvDataType : int {
+			StudioXML = TYPE_StudioXML,
+			StudioXML_ExPresetData = TYPE_StudioExXML,
+		}
+		
 		//Chunk Public flag 
 		//Raw Data size
 		//4byte
@@ -175,6 +181,14 @@ namespace usaconv2 {
 		}
 		public string GetText () {
 			string text = ZLibCompresser.DecompressText (this.pnElementDataBuf);
+			return text;
+		}
+		public string GetStudioXMLText () {
+			string text = ZLibCompresser.DecompressText (this.pnElementDataBuf);
+			//Integrity error gives empty text 
+			if (text.Length != this.nExpectRawDataSize) {
+				text = string.Empty;
+			}
 			return text;
 		}
 		/// <summary>

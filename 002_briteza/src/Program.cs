@@ -24,7 +24,7 @@ namespace briteza
             String searchPath = System.AppDomain.CurrentDomain.BaseDirectory;
             // The Watermark folder is created before the argument check, so it exists even when
             // the tool just prints usage and exits.
-            searchPath += "\\#Data\\Watermark";
+            searchPath = Path.Combine(searchPath, "#Data", "Watermark");
             bool exist = System.IO.Directory.Exists(searchPath);
             if (!exist)
             {
