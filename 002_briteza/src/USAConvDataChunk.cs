@@ -16,6 +16,12 @@ namespace briteza
         public const int TYPE_MultipleMaidsFace = 0x6;
         public const int TYPE_StudioExXML = 0x7;
 
+        public enum EUSAConvDataType : int
+        {
+            StudioXML = TYPE_StudioXML,
+            StudioXML_ExPresetData = TYPE_StudioExXML,
+        }
+
         public const uint FLG_TextData = 0x80000000;
         public const uint FLG_Compress = 0x40000000;
         public const uint FLG_Separate = 0x00000001;

@@ -454,7 +454,7 @@ namespace briteza
 		public string GetStudioXMLText() {
 
 			EUSAConvPNGFileType eType = ParthPNGFileType();
-			if (eType == EUSAConvPNGFileType.Unknown) {
+			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了
 			}
@@ -518,7 +518,7 @@ namespace briteza
 		public string GetStduioExXMLText() {
 
 			EUSAConvPNGFileType eType = ParthPNGFileType();
-			if (eType == EUSAConvPNGFileType.Unknown) {
+			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了
 			}
