@@ -75,4 +75,19 @@ static class Tool
 	{
 		return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 	}
+
+	// The same checks for the DebugLog of either program
+	public static void CheckDebugLog(Action<string, byte[]> appendBuf, Action<string, string> appendText, Action<string> write)
+	{
+		string dir = NewDir();
+		appendBuf("buf", Enumerable.Range(0, 40).Select(i => (byte)i).ToArray());
+		appendText("text", "1\r\n2\n3\n4\n5\n6");
+		write(dir);
+
+		string log = File.ReadAllText(Path.Combine(dir, "DebugLog.txt")).Replace("\r", "");
+		Xunit.Assert.Contains("[buf]\n00 01 02 03 04 05 06 07  -  08", log);
+		Xunit.Assert.Contains("1F \n", log);
+		Xunit.Assert.DoesNotContain(" 20 ", log);
+		Xunit.Assert.EndsWith("[text]\n1\n2\n3\n4\n5\n\n", log);
+	}
 }

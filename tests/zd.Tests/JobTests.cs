@@ -146,15 +146,6 @@ public class JobTests
 	[Fact]
 	public void DebugLogWritesWhatItCollected()
 	{
-		string dir = Tool.NewDir();
-		DebugLog.AppendBuf("buf", Enumerable.Range(0, 40).Select(i => (byte)i).ToArray());
-		DebugLog.AppendText("text", "1\r\n2\n3\n4\n5\n6");
-		DebugLog.WriteDebugLog(dir);
-
-		string log = File.ReadAllText(Path.Combine(dir, "DebugLog.txt")).Replace("\r", "");
-		Assert.Contains("[buf]\n00 01 02 03 04 05 06 07  -  08", log);
-		Assert.Contains("1F \n", log);
-		Assert.DoesNotContain(" 20 ", log);
-		Assert.EndsWith("[text]\n1\n2\n3\n4\n5\n\n", log);
+		Tool.CheckDebugLog(DebugLog.AppendBuf, DebugLog.AppendText, DebugLog.WriteDebugLog);
 	}
 }
