@@ -119,9 +119,9 @@ public class JobTests
 
 		string output = Tool.Run(Exe, null, dir);
 
-		Assert.Contains("[StudioModeXML -> PNG]: nothumb.xml", output);
-		Assert.Contains("[PNG -> x]: plain.png", output);
-		Assert.True(Tool.Count(output, "処理対象外のファイルです。") >= 2);
+		string refused = "\n    エラー：　　処理対象外のファイルです。";
+		Assert.Contains("[StudioModeXML -> PNG]: nothumb.xml                  " + dir + refused, output);
+		Assert.Contains("[PNG -> x]: plain.png    " + dir + refused, output);
 		Assert.DoesNotContain("完了", output);
 		Assert.Equal(2, Directory.GetFiles(dir).Length);
 	}
