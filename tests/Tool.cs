@@ -71,6 +71,14 @@ static class Tool
 		}
 	}
 
+	/// <summary>A usaconv Ver1.0 PNG of thumb carrying xml; zTXt makes a zTXt chunk's bytes from
+	/// a keyword and a text.</summary>
+	public static byte[] Ver100Png(byte[] thumb, string xml, Func<string, string, byte[]> zTXt)
+	{
+		return thumb.Take(thumb.Length - 12).Concat(zTXt("USAConvStudioXML", xml))
+			.Concat(zTXt("USAConvTable", "x/usaconv2:C1/T1:S" + xml.Length + ":XML")).Concat(thumb.Skip(thumb.Length - 12)).ToArray();
+	}
+
 	public static int Count(string text, string part)
 	{
 		return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;

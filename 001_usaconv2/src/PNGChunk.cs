@@ -28,9 +28,10 @@ namespace usaconv2
 			set { pnHeader = hEnc.GetBytes(value); }
 		}
 
+		// データを差し替えたらデータ長とCRCも計算し直す（ヘッダを先に設定しておくこと）
 		public byte[] Data {
 			get { return pnData; }
-			set { pnData = value; }
+			set { pnData = value; nLength = (uint)value.Length; SetCRC32(); }
 		}
 
 		//----------------------------------------------------------------------
@@ -176,10 +177,9 @@ namespace usaconv2
 
 			//ペイロードサイズ含めて、残りがファイルに足りない
 			readOffset = readRemain;
-			// The 4+4 covers the type and CRC fields. The uint-to-int cast means a length of 2^31
-			// or more goes negative and passes this check.
-			readRemain = readOffset + (int)nLength + 4 + 4;
-			if (readRemain > buf.Length) {
+			// The 4+4 covers the type and CRC fields. The sum is taken as long so that a length of
+			// 2^31 or more can't go negative and pass this check.
+			if ((long)readOffset + nLength + 4 + 4 > buf.Length) {
 				return true;
 			}
 

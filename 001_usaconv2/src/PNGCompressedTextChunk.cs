@@ -49,8 +49,8 @@ namespace usaconv2
 		public string GetKeyword()
 		{
 			int nullesIndex;
-			// If there is no NUL, everything except the last byte is taken as the keyword.
-			int keywordLength = pnData.Length - 1;
+			// If there is no NUL, all the data is taken as the keyword.
+			int keywordLength = pnData.Length;
 			for (nullesIndex = 0; nullesIndex < pnData.Length; nullesIndex++) {
 				if (pnData[nullesIndex] == 0) {
 					keywordLength = nullesIndex;
@@ -86,10 +86,12 @@ namespace usaconv2
 				str[0] = string.Empty;
 				str[1] = hEnc.GetString(pnData);
 
+			} else if (nullesIndex + 2 > pnData.Length) {
+				//圧縮方式のバイトが無ければテキストは読めない
+				return null;
 			} else {
 				byte[] keyword = new Byte[nullesIndex];
-				// This skips the NUL and the method byte. If the NUL is the last byte, the length
-				// is -1 and the array allocation throws.
+				// This skips the NUL and the method byte.
 				byte[] data = new Byte[pnData.Length - nullesIndex - 2];	//2 = prefix
 
 				Buffer.BlockCopy(pnData, 0, keyword, 0, keyword.Length);

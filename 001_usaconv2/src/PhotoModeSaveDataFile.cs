@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Linq;
 
 namespace usaconv2
 {
@@ -111,8 +112,10 @@ namespace usaconv2
 			string pszOutputPath;
 
 			// This uses the same name scheme as StudioXML: "<name>_<title>.xml.png", or
-			// "<name>.xml.png" when there is no title.
-			pszOutputPath = pszFileName + ( pszTitle.Length > 0 ? "_" + pszTitle : string.Empty ) + ".xml.png";
+			// "<name>.xml.png" when there is no title. Characters that a file name can't hold, path
+			// separators among them, become '_', so the file stays beside the save.
+			string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+			pszOutputPath = pszFileName + ( pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty ) + ".xml.png";
 			pszOutputPath = Path.GetDirectoryName(pszTargetFilePath) + "\\" + pszOutputPath;
 			return pszOutputPath;
 		}

@@ -80,6 +80,9 @@ namespace usaconv2
 			int readOffset = 0;
 
 			//識別文字列の長さ
+			if (pnMasterPresetBuf.Length == 0) {
+				return true;
+			}
 			int nameLength = pnMasterPresetBuf[readOffset++];
 			if (nameLength != 12) {
 				return true;
@@ -118,13 +121,11 @@ namespace usaconv2
 				return true;
 			}
 
-			// A negative size makes readRemain smaller than the buffer so the check passes, and
-			// then "new Byte" throws.
 			int pngLength = BitConverter.ToInt32(pnMasterPresetBuf, readOffset);
 			readOffset += 4;
 
 			readRemain = readOffset + pngLength;
-			if (readRemain > pnMasterPresetBuf.Length) {
+			if (pngLength < 0 || readRemain > pnMasterPresetBuf.Length) {
 				return true;
 			}
 
@@ -135,7 +136,9 @@ namespace usaconv2
 
 			//PNGシグネチャ確認
 			byte[] pnSignature = new Byte[] { 0x89, 0x50, 0x4E, 0x47 };
-			// A thumbnail shorter than 4 bytes throws IndexOutOfRange here.
+			if (pnPNGBuf.Length < pnSignature.Length) {
+				return true;
+			}
 			for (int i = 0; i < pnSignature.Length; i++) {
 				if (pnPNGBuf[i] != pnSignature[i]) {
 					return true;

@@ -184,6 +184,8 @@ namespace usaconv2 {
 			//Convert result to bytes 
 			MemoryStream wfs = new MemoryStream ();
 			bmp.Save (wfs, ImageFormat.Png);
+			bmp.Dispose ();
+			fs.Dispose ();
 			byte[] pnWriteBuf = wfs.ToArray ();
 			return pnWriteBuf;
 		}

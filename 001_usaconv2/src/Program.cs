@@ -126,11 +126,11 @@ namespace usaconv2
 			//拡張XML情報保存テーブルを作る
 			Dictionary<string, string> hTableStudioEx = new Dictionary<string, string>();
 
-			// The key is the name up to the first dot, so "a.b.xml.extension.xml" gets key "a".
-			// Two extension files with the same key make Dictionary.Add throw.
+			// The key is the name before ".xml.extension.xml", so "a.b.xml.extension.xml" gets key
+			// "a.b". Two extension files with the same key make Dictionary.Add throw.
 			foreach (string path in hListStudioEx) {
-				string[] buf = Path.GetFileName(path).Split('.');
-				hTableStudioEx.Add(buf[0], path);
+				string buf = Path.GetFileName(path);
+				hTableStudioEx.Add(buf.Substring(0, buf.ToLower().IndexOf(".xml.extension.xml")), path);
 			};
 
 			//入力されたすべてのスタジオXMLを変換
@@ -150,8 +150,7 @@ namespace usaconv2
 					}
 
 					// The lookup uses the name without its last extension, so "a.b.xml" looks for
-					// key "a.b". That never matches a key cut at the first dot, so only dot-free
-					// studio names can pair with an extension file.
+					// key "a.b".
 					string titlename = Path.GetFileNameWithoutExtension(path);
 
 					//拡張セーブファイルがあったらつける
@@ -162,13 +161,13 @@ namespace usaconv2
 						Console.WriteLine("                        {0}    {1}"
 							, Path.GetFileName(StudioEx), Path.GetDirectoryName(StudioEx));
 
-						ConvertStudioXMLtoPNG(path, hTableStudioEx[titlename], null);
+						ConvertStudioXMLtoPNG(path, hTableStudioEx[titlename], pszOptionalOutputDirectory);
 						// A matched entry is removed so that whatever is left after the loop is an
 						// extension file with no master file.
 						hTableStudioEx.Remove(titlename);
 
 					} else {
-						ConvertStudioXMLtoPNG(path, null);
+						ConvertStudioXMLtoPNG(path, pszOptionalOutputDirectory);
 					}
 
 

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Linq;
 
 namespace usaconv2
 {
@@ -83,9 +84,10 @@ namespace usaconv2
 
 		public string GetOutputPNGFileName(string pszOptionalOutputDirectory)
 		{
-			// For example "save1.xml" with title "Room" becomes "save1_Room.xml.png". The title is
-			// not stripped of characters that are invalid in a file name.
-			string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMasterFilePath) + (pszTitle.Length > 0 ? "_" + pszTitle : string.Empty) + ".xml.png";
+			// For example "save1.xml" with title "Room" becomes "save1_Room.xml.png". Characters of
+			// the title that a file name can't hold, path separators among them, become '_'.
+			string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+			string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMasterFilePath) + (pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty) + ".xml.png";
 			string pszOutputPath = Path.GetDirectoryName(pszMasterFilePath) + "\\" + pszOutputFileName;
 
 			//出力先の指定があればそちらへ

@@ -93,10 +93,10 @@ namespace usaconv2 {
 			// Size is the character count of the string, not the UTF-8 byte count, so WriteFile
 			// checks decoded text length against it.
 			this.nSourceDataSize = (uint)data.Length;
-			// This OR is lost when the binary overload overwrites flgPrimary with flg |
-			// FLG_Compress.
+			// The binary overload overwrites flgPrimary with flg | FLG_Compress, so the text flag
+			// goes in with flg too.
 			this.flgPrimary = this.flgPrimary | FLG_TextData;
-			this.CreateUSAConvDataChunk (name, index, type, flg, buf);
+			this.CreateUSAConvDataChunk (name, index, type, flg | FLG_TextData, buf);
 		}
 		public void CreateUSAConvDataChunk (string name, int index, int type, uint flg, byte[] data) {
 			// Text path already stored the character count; only binary input takes the byte

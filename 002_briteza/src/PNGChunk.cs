@@ -20,10 +20,11 @@ namespace briteza
             get { return hEnc.GetString(pnHeader); }
             set { pnHeader = hEnc.GetBytes(value); }
         }
+        // Setting the data recomputes the length and the CRC, so the header must be set first.
         public byte[] Data
         {
             get { return pnData; }
-            set { pnData = value; }
+            set { pnData = value; nLength = (uint)value.Length; SetCRC32(); }
         }
 
         protected Encoding hEnc;
@@ -63,7 +64,7 @@ namespace briteza
             Buffer.BlockCopy(pnHeader, 0, input, 0, pnHeader.Length);
             Buffer.BlockCopy(pnData, 0, input, pnHeader.Length, pnData.Length);
             // The CRC must be recomputed after any change to the header or data, or GetBinary
-            // writes a stale CRC.
+            // writes a stale CRC; the Data setter does so.
             pnCRC = CRC32.GetCRC32(input);
         }
 

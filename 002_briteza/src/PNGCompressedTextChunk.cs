@@ -45,9 +45,8 @@ namespace briteza
         public string GetKeyword()
         {
             int i;
-            // If no null byte is found, end becomes Length - 1, so the keyword loses its last
-            // byte.
-            int end = pnData.Length - 1;
+            // If no null byte is found, the whole data is the keyword.
+            int end = pnData.Length;
             for (i = 0; i < pnData.Length; i++)
             {
                 if (pnData[i] == 0x0)
@@ -79,11 +78,15 @@ namespace briteza
                 hList[0] = string.Empty;
                 hList[1] = hEnc.GetString(pnData);
             }
+            else if (end + 2 > pnData.Length)
+            {
+                // 圧縮方式のバイトが無ければテキストは読めない
+                return null;
+            }
             else
             {
                 var key = new byte[end];
-                // Skips the separator and the method byte. If the null byte is the last byte of
-                // the data, the length is negative and this throws.
+                // Skips the separator and the method byte.
                 var input = new byte[pnData.Length - end - 2];
                 Buffer.BlockCopy(pnData, 0, key, 0, key.Length);
                 Buffer.BlockCopy(pnData, end + 2, input, 0, input.Length);

@@ -200,8 +200,8 @@ namespace briteza
 				bool flgCurrentDataIDAT = chunks.CheckChunkHeader(PNGChunkHeader_GenImageData);
 
 				// When the run of IDATs ends, the merged chunk goes out first and the current
-				// chunk follows it if its tag is enabled. The buffers and size are not reset, so a
-				// second IDAT run would be combined with the first.
+				// chunk follows it if its tag is enabled. The buffers and size are then reset, so a
+				// second IDAT run is merged on its own.
 				if (flgOutPutIDAT) {
 					if (flgCurrentDataIDAT) {
 						byte[] pnBuf =  chunks.Data;
@@ -217,6 +217,8 @@ namespace briteza
 						}
 						PNGChunk newChunk = new PNGChunk(PNGChunkHeader_GenImageData, pnBuf);
 						listChunks.Add(newChunk);
+						listIDATBufs = new List<byte[]>();
+						nIDATSize = 0;
 						if (flgEnableChunk) {
 							listChunks.Add(chunks);
 						}
@@ -244,9 +246,10 @@ namespace briteza
 		/// <param name="phChunks"></param>
 		public void AppendChunks(PNGChunk [] phChunks) {
 			// Pushing and then popping reverses the array, and each chunk is inserted just before
-			// the current last element. The net result is that the chunks keep their given order
-			// in front of the final chunk (normally IEND). An empty chunk list makes the index -1
-			// and throws.
+			// the current last element. The net result is that the chunks stand in reverse of their
+			// given order in front of the final chunk (normally IEND): the first one given ends up
+			// just before it. USAConvPNGFile reads the table there and the data chunks backwards
+			// from it. An empty chunk list makes the index -1 and throws.
 			Stack<PNGChunk> hStack = new Stack<PNGChunk>();
 			foreach(PNGChunk chunk in phChunks){
 				hStack.Push(chunk);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 
@@ -138,7 +139,9 @@ namespace briteza
 
             // スタジオXML -> PNG
             string pszMaster = ppszSourceFilePath[(int)ESourceFileType.Standard];
-            string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMaster) + (pszTitle.Length > 0 ? "_" + pszTitle : string.Empty) + ".xml.png";
+            // ファイル名に使えない文字（パス区切りも）は '_' にして、セーブの隣に出力する
+            string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+            string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMaster) + (pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty) + ".xml.png";
             string pszPNGOutputPath = Path.GetDirectoryName(pszMaster) + "\\" + pszOutputFileName;
             if (pszOptionalOutputDirectory != null)
             {

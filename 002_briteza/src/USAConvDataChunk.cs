@@ -28,6 +28,8 @@ namespace briteza
 
         public static readonly string pszInsidePNGSectionName_StudioXML = "StudioXML";
         public static readonly string pszInsidePNGSectionName_StudioExXML = "StudioExXML";
+        public static readonly string pszInsidePNGSectionName_Preset = "Preset";
+        public static readonly string pszInsidePNGSectionName_ExtPreset = "ExtPreset";
 
         protected bool flgIsTextSourceChunk;
         protected uint nSourceDataSize;
@@ -77,10 +79,9 @@ namespace briteza
             // For text, the size stored is the character count, not the UTF-8 byte count, so a
             // reader checks it against the decoded string length.
             nSourceDataSize = (uint)data.Length;        //StringのBytes数ではなく生の文字列長を格納。
-            // The flag set here is overwritten when the overload below assigns flgPrimary from
-            // flg.
+            // The overload below assigns flgPrimary from flg, so the text flag goes in with it.
             flgPrimary |= USAConvDataChunk.FLG_TextData;
-            this.CreateUSAConvDataChunk(name, index, type, flg, src);
+            this.CreateUSAConvDataChunk(name, index, type, flg | USAConvDataChunk.FLG_TextData, src);
         }
         public void CreateUSAConvDataChunk(string name, int index, int type, uint flg, byte[] data)
         {
@@ -191,8 +192,8 @@ namespace briteza
             if (hStrs.Length < 3) return true;          //三分割出来ないケースは不正データ＞検知完了
 
             int elementTypeID = 0;
-            // Names other than the two Studio sections leave the expected type at 0, so preset
-            // chunks always fail the type check below.
+            // Unknown section names leave the expected type at 0, so their chunks fail the type
+            // check below.
             if (hStrs[0] == pszInsidePNGSectionName_StudioXML)
             {
                 elementTypeID = USAConvDataChunk.TYPE_StudioXML;
@@ -200,6 +201,14 @@ namespace briteza
             else if (hStrs[0] == pszInsidePNGSectionName_StudioExXML)
             {
                 elementTypeID = USAConvDataChunk.TYPE_StudioExXML;
+            }
+            else if (hStrs[0] == pszInsidePNGSectionName_Preset)
+            {
+                elementTypeID = USAConvDataChunk.TYPE_Preset;
+            }
+            else if (hStrs[0] == pszInsidePNGSectionName_ExtPreset)
+            {
+                elementTypeID = USAConvDataChunk.TYPE_ExtPreset;
             }
             // 以下で属性チェックを行います
             if (hStrs[1].IndexOf("S") != 0) return true;    //属性1番目はオリジナルデータサイズを示す部分なので、頭文字「S」は必須

@@ -270,7 +270,7 @@ namespace briteza
 			}
 			PNGCompressedTextChunk xmlfile = new PNGCompressedTextChunk(phChunks[phChunks.Length - 2 - 1]);
 			string [] ppszText = xmlfile.GetText();
-			if (ppszText[0] != "USAConvStudioXML") {
+			if (ppszText == null || ppszText[0] != "USAConvStudioXML") {
 				ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
 				return true; //エラー終了
 			}
@@ -454,9 +454,12 @@ namespace briteza
 		public string GetStudioXMLText() {
 
 			EUSAConvPNGFileType eType = ParthPNGFileType();
-			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
+			if (eType == EUSAConvPNGFileType.Unknown) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了
+			}
+			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
+				return GetStudioXMLTextVer100(eType);
 			}
 
 			//---
@@ -512,15 +515,47 @@ namespace briteza
 
 
 		/// <summary>
+		/// Ver1.0 のStudioXMLファイルのテキストを返却します。DeConvertVer100 が書き出すものと同じく、
+		/// ウォーターマーク無しならPNG画像を Thumbnail に戻します。
+		/// </summary>
+		protected string GetStudioXMLTextVer100(EUSAConvPNGFileType flgFileType) {
+			PNGChunk hChunk = phChunks[phChunks.Length - 2 - 1];
+			string [] ppszText = hChunk.CheckChunkHeader(PNGFile.PNGChunkHeader_ExtCompressedText) ? new PNGCompressedTextChunk(hChunk).GetText() : null;
+			if (ppszText == null || ppszText[0] != "USAConvStudioXML") {
+				ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
+				return string.Empty; //エラー終了
+			}
+			string pszText = ppszText[1];
+			if (flgFileType == EUSAConvPNGFileType.USAConv2Ver100noWatermark) {
+				//タグを外した画像を作り、チャンクは元に戻す
+				List<PNGChunk> hListSave = hListChunks;
+				RemoveInsideFileSection(1);
+				string PNGDBase64 = Convert.ToBase64String(GetPNGBuf());
+				hListChunks = hListSave;
+				int splitpos = pszText.IndexOf("</Thumbnail>");
+				if (splitpos < 0) {
+					ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
+					return string.Empty; //エラー終了
+				}
+				pszText = pszText.Insert(splitpos, PNGDBase64);
+			}
+			return pszText;
+		}
+
+		/// <summary>
 		/// 拡張プリセットXMLのテキストを返却します。
 		/// </summary>
 		/// <returns></returns>
 		public string GetStduioExXMLText() {
 
 			EUSAConvPNGFileType eType = ParthPNGFileType();
-			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
+			if (eType == EUSAConvPNGFileType.Unknown) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了
+			}
+			//Ver1.0 には拡張プリセット情報が無い
+			if (eType != EUSAConvPNGFileType.USAConv2Ver200STD) {
+				return string.Empty;
 			}
 
 			//---

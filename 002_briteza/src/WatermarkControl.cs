@@ -168,6 +168,8 @@ namespace briteza
             // Saving re-encodes the image as PNG, so it contains only the chunks System.Drawing
             // writes.
             bmp.Save(mw, ImageFormat.Png);
+            bmp.Dispose();
+            ms.Dispose();
             var outputBuffer = mw.ToArray();
             return outputBuffer;
         }

@@ -97,6 +97,10 @@ namespace briteza
                 }
             } // while
 
+            // ストリームを閉じる
+            zlibSrc.Close();
+            msSrc.Close();
+
             // 解凍したデータを返す
             byte[] decompressedBinary = new byte[totalSize];
             int destPos = 0;

@@ -30,17 +30,17 @@ public class JobTests
 	public void SaveBecomesPngWithoutPresetsUnlessP()
 	{
 		string dir = Tool.NewDir();
-		string save = MakeSave(dir, "s_01_02.xml", "Room");
+		string save = MakeSave(dir, "s_01_02.xml", "Ro/om?");
 		string output = Tool.Run(Exe, null, save, save + ".extension.xml");
 		Assert.Contains("完了", output);
-		USAConvPNGFile hPNG = ReadPng(Path.Combine(dir, "s_01_02_Room.xml.png"));
+		USAConvPNGFile hPNG = ReadPng(Path.Combine(dir, "s_01_02_Ro_om_.xml.png"));
 		Assert.Equal(File.ReadAllText(save), hPNG.GetStudioXMLText());
 		Assert.Equal("", hPNG.GetStduioExXMLText());
 
 		string dirP = Tool.NewDir();
-		save = MakeSave(dirP, "s_01_02.xml", "Room");
+		save = MakeSave(dirP, "s_01_02.xml", "Ro/om?");
 		Tool.Run(Exe, null, "/p", save, save + ".extension.xml");
-		hPNG = ReadPng(Path.Combine(dirP, "s_01_02_Room.xml.png"));
+		hPNG = ReadPng(Path.Combine(dirP, "s_01_02_Ro_om_.xml.png"));
 		Assert.Equal(File.ReadAllText(save), hPNG.GetStudioXMLText());
 		Assert.Equal(Ext, hPNG.GetStduioExXMLText());
 	}
@@ -63,6 +63,18 @@ public class JobTests
 		Assert.Contains("完了", output);
 		Assert.Equal(File.ReadAllText(save), File.ReadAllText(Path.Combine(dir, "SaveData_03_04.xml")));
 		Assert.False(File.Exists(Path.Combine(dir, "SaveData_03_04.xml.extension.xml")));
+
+		// Ver1.0: the save comes back with the PNG as its thumbnail, as usaconv2 gives it
+		byte[] thumb = Tool.Png(8, Color.Green);
+		string xml = "<SaveData><Title>T</Title><Thumbnail></Thumbnail></SaveData>";
+		File.WriteAllBytes(Path.Combine(dirP, "old_05_06.xml.png"), Tool.Ver100Png(thumb, xml, (k, t) => {
+			PNGCompressedTextChunk hChunk = new PNGCompressedTextChunk();
+			hChunk.CreateCompressedTextChunk(k, t);
+			return hChunk.GetBinary();
+		}));
+		output = Tool.Run(Exe, null, "/p", Path.Combine(dirP, "old_05_06.xml.png"));
+		Assert.DoesNotContain("エラー", output);
+		Assert.Equal(xml.Replace("</Thumbnail>", Convert.ToBase64String(thumb) + "</Thumbnail>"), File.ReadAllText(Path.Combine(dirP, "SaveData_05_06.xml")));
 	}
 
 	[Fact]
