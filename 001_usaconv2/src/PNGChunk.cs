@@ -47,11 +47,9 @@ namespace usaconv2
 			hEnc = Encoding.GetEncoding("UTF-8");
 
 			//ヘッダとデータを突っ込んでおく
-			//データ長とCRCは自動計算
-			this.nLength = (uint)data.Length;
+			//データ長とCRCは Data の設定で自動計算
 			this.Header = tag;
 			this.Data = data;
-			SetCRC32();
 		}
 
 		/// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Linq;
 
 namespace usaconv2
 {
@@ -114,7 +113,7 @@ namespace usaconv2
 			// This uses the same name scheme as StudioXML: "<name>_<title>.xml.png", or
 			// "<name>.xml.png" when there is no title. Characters that a file name can't hold, path
 			// separators among them, become '_', so the file stays beside the save.
-			string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+			string pszFileTitle = USAConvPNGFile.GetFileNameTitle(pszTitle);
 			pszOutputPath = pszFileName + ( pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty ) + ".xml.png";
 			pszOutputPath = Path.GetDirectoryName(pszTargetFilePath) + "\\" + pszOutputPath;
 			return pszOutputPath;

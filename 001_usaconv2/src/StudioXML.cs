@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.Linq;
 
 namespace usaconv2
 {
@@ -86,7 +85,7 @@ namespace usaconv2
 		{
 			// For example "save1.xml" with title "Room" becomes "save1_Room.xml.png". Characters of
 			// the title that a file name can't hold, path separators among them, become '_'.
-			string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+			string pszFileTitle = USAConvPNGFile.GetFileNameTitle(pszTitle);
 			string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMasterFilePath) + (pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty) + ".xml.png";
 			string pszOutputPath = Path.GetDirectoryName(pszMasterFilePath) + "\\" + pszOutputFileName;
 

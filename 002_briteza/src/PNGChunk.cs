@@ -42,12 +42,10 @@ namespace briteza
         public PNGChunk(string tag, byte[] data)
         {
             hEnc = Encoding.GetEncoding("UTF-8");
-            nLength = (uint)data.Length;
-            // Header must be set before Data and before SetCRC32, because the CRC covers the tag
-            // bytes followed by the data.
+            // Header must be set before Data, whose setter sets the length and the CRC, because the
+            // CRC covers the tag bytes followed by the data.
             Header = tag;
             Data = data;
-            SetCRC32();
         }
 
         /// ---------------------------------------------------------------------------------------------

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 
@@ -139,8 +138,7 @@ namespace briteza
 
             // スタジオXML -> PNG
             string pszMaster = ppszSourceFilePath[(int)ESourceFileType.Standard];
-            // ファイル名に使えない文字（パス区切りも）は '_' にして、セーブの隣に出力する
-            string pszFileTitle = string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+            string pszFileTitle = USAConvPNGFile.GetFileNameTitle(pszTitle);
             string pszOutputFileName = Path.GetFileNameWithoutExtension(pszMaster) + (pszFileTitle.Length > 0 ? "_" + pszFileTitle : string.Empty) + ".xml.png";
             string pszPNGOutputPath = Path.GetDirectoryName(pszMaster) + "\\" + pszOutputFileName;
             if (pszOptionalOutputDirectory != null)

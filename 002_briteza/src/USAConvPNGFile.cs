@@ -216,6 +216,14 @@ namespace briteza
 		}
 
 		/// <summary>
+		/// スタジオXMLから作るPNGのファイル名に付けるタイトルを返却します。ファイル名に使えない文字
+		/// （パス区切りも）は '_' にするので、PNGはセーブの隣に出力されます。
+		/// </summary>
+		public static string GetFileNameTitle(string pszTitle) {
+			return string.Join("_", pszTitle.Split(Path.GetInvalidFileNameChars().Union("\\/:*?\"<>|").ToArray()));
+		}
+
+		/// <summary>
 		/// ＰＮＧファイルからStudioXMLファイルへのファイルパスを作ります。
 		/// </summary>
 		/// <param name="pszOptionalOutputDirectory">任意変更可能な出力ディレクトリ</param>
