@@ -160,18 +160,18 @@ namespace usaconv2
 			int readRemain = 0;
 
 			// 4byte. データ長
-			byte[] ___header = new Byte[4];
+			byte[] pnLengthBuf = new Byte[4];
 
-			readRemain = readOffset + ___header.Length;
+			readRemain = readOffset + pnLengthBuf.Length;
 			if (readRemain > buf.Length) {
 				return true;
 			}
 
-			Buffer.BlockCopy(buf, readOffset, ___header, 0, ___header.Length);
+			Buffer.BlockCopy(buf, readOffset, pnLengthBuf, 0, pnLengthBuf.Length);
 
 			// PNGはビッグエンディアンなので反転して読む
-			___header = ___header.Reverse().ToArray();
-			this.nLength = BitConverter.ToUInt32(___header, 0);
+			pnLengthBuf = pnLengthBuf.Reverse().ToArray();
+			this.nLength = BitConverter.ToUInt32(pnLengthBuf, 0);
 
 			//ペイロードサイズ含めて、残りがファイルに足りない
 			readOffset = readRemain;

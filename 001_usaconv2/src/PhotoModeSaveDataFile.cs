@@ -38,7 +38,7 @@ namespace usaconv2
 		/// <summary>
 		/// Returns true on failure. An empty file counts as a failure.
 		/// </summary>
-		public bool Parth()
+		public bool Parse()
 		{
 			bool r;
 
@@ -62,15 +62,15 @@ namespace usaconv2
 			}
 
 			if (hWatermark.EnableWatermark) {
-				r = ParthProcessWithWatermark(pnPNGBuf);
+				r = ParseProcessWithWatermark(pnPNGBuf);
 			} else {
-				r = ParthProcessWithNoWatermark(pnPNGBuf);
+				r = ParseProcessWithNoWatermark(pnPNGBuf);
 			}
 
 			return r;
 		}
 
-		public bool ParthProcessWithWatermark(byte[] pnPNGBuf)
+		public bool ParseProcessWithWatermark(byte[] pnPNGBuf)
 		{
 			//私的領域ウォーターマーク入りPNGにする
 			byte[] pnBuf = hWatermark.WriteWatermark(pnPNGBuf);
@@ -88,7 +88,7 @@ namespace usaconv2
 			return false;
 		}
 
-		public bool ParthProcessWithNoWatermark(byte[] pnPNGBuf)
+		public bool ParseProcessWithNoWatermark(byte[] pnPNGBuf)
 		{
 			hPNGFile = new PNGFile();
 			bool r = hPNGFile.ReadFromBuf(pnPNGBuf);
@@ -123,7 +123,7 @@ namespace usaconv2
 		{
 			string pszOutputFile = output;
 
-			// Requires a successful Parth first; otherwise hPNGFile is null.
+			// Requires a successful Parse first; otherwise hPNGFile is null.
 			hPNGFile.WritePNGFile(pszOutputFile);
 		}
 

@@ -12,7 +12,7 @@ namespace usaconv2
 	{
 		protected Encoding hEnc;						// 文字列のエンコーディング
 
-		protected string pszMasterPreseteFilePath;		// プリセットファイルパス
+		protected string pszMasterPresetFilePath;		// プリセットファイルパス
 		protected string pszExtraPresetFilePath;		// 拡張スライダーファイルパス
 
 		protected byte[] pnMasterPresetBuf;				// プリセットファイルの中身
@@ -25,7 +25,7 @@ namespace usaconv2
 		public static readonly string pszInsidePNGSectionName_ExtPreset = "ExtPreset";
 
 		public string MasterFilePath {
-			get { return pszMasterPreseteFilePath; }
+			get { return pszMasterPresetFilePath; }
 			private set { ; }
 		}
 
@@ -44,7 +44,7 @@ namespace usaconv2
 		public PresetFile()
 		{
 			hEnc = Encoding.GetEncoding("UTF-8");
-			pszMasterPreseteFilePath = string.Empty;
+			pszMasterPresetFilePath = string.Empty;
 			pszExtraPresetFilePath = string.Empty;
 			pnMasterPresetBuf = null;
 			pszExtraPresetText = string.Empty;
@@ -55,14 +55,14 @@ namespace usaconv2
 		/// </summary>
 		public bool ReadFromFile(string path)
 		{
-			pszMasterPreseteFilePath = path;
+			pszMasterPresetFilePath = path;
 
-			bool r = File.Exists(pszMasterPreseteFilePath);
+			bool r = File.Exists(pszMasterPresetFilePath);
 			if (r == false) {
 				return true;
 			}
 
-			pnMasterPresetBuf = File.ReadAllBytes(pszMasterPreseteFilePath);
+			pnMasterPresetBuf = File.ReadAllBytes(pszMasterPresetFilePath);
 
 			r = CheckPresetFile();
 			if (r == true) {
@@ -151,9 +151,9 @@ namespace usaconv2
 		/// <summary>
 		/// 対応する拡張スライダーファイルなら読み込んで true を返す
 		/// </summary>
-		public bool AttachExtraPreseFile(string path)
+		public bool AttachExtraPresetFile(string path)
 		{
-			string masterName = Path.GetFileName(pszMasterPreseteFilePath);
+			string masterName = Path.GetFileName(pszMasterPresetFilePath);
 			string extName = Path.GetFileName(path);
 
 			//ファイル名の先頭がプリセットファイル名と一致すること
@@ -178,7 +178,7 @@ namespace usaconv2
 
 		public string GetOutputPNGFileName(string pszOptionalOutputDirectory)
 		{
-			string pszOutputPath = Path.GetDirectoryName(pszMasterPreseteFilePath) + "\\" + Path.GetFileNameWithoutExtension(pszMasterPreseteFilePath) + ".preset.png";
+			string pszOutputPath = Path.GetDirectoryName(pszMasterPresetFilePath) + "\\" + Path.GetFileNameWithoutExtension(pszMasterPresetFilePath) + ".preset.png";
 
 			//出力先の指定があればそちらへ
 			if (pszOptionalOutputDirectory != null) {

@@ -19,7 +19,7 @@ namespace usaconv2 {
 			public Bitmap hBMPCloth;
 			public Bitmap hBMPDouble;
 		}
-		protected SPresetBitmaps[] phPreseWatermarkBMPs;
+		protected SPresetBitmaps[] phPresetWatermarkBMPs;
 		
 		//File search filter 
 		protected readonly string pszWatermarkSearchFilter_Preset = "usaconv_wmp_*.png";
@@ -29,14 +29,14 @@ namespace usaconv2 {
 		public PresetWatermarkControl (string target) : base () {
 			this.flgEnableWatermark = false;
 			// Nine slots, one per horizontal and vertical pair; slot index comes from
-			// IndexConvetor.
+			// IndexConverter.
 			this.pflgEnableWatermark = new bool[9];
-			this.phPreseWatermarkBMPs = new SPresetBitmaps[9];
+			this.phPresetWatermarkBMPs = new SPresetBitmaps[9];
 			
-			for (int i = 0; i < this.phPreseWatermarkBMPs.Length; i++) {
-				this.phPreseWatermarkBMPs[i].hBMPBody = null;
-				this.phPreseWatermarkBMPs[i].hBMPCloth = null;
-				this.phPreseWatermarkBMPs[i].hBMPDouble = null;
+			for (int i = 0; i < this.phPresetWatermarkBMPs.Length; i++) {
+				this.phPresetWatermarkBMPs[i].hBMPBody = null;
+				this.phPresetWatermarkBMPs[i].hBMPCloth = null;
+				this.phPresetWatermarkBMPs[i].hBMPDouble = null;
 			}
 			
 			//Search files 
@@ -80,7 +80,7 @@ namespace usaconv2 {
 					}
 					
 					//Setting params 
-					int ridx = this.IndexConvetor (this.flgWatermarkHolPos, this.flgWatermarkVerPos);
+					int ridx = this.IndexConverter (this.flgWatermarkHolPos, this.flgWatermarkVerPos);
 					// A later file with the same position overwrites bitmaps for the same slot.
 					this.pflgEnableWatermark[ridx] = true;
 					this.flgEnableWatermark = true;
@@ -89,15 +89,15 @@ namespace usaconv2 {
 					tag = fields[3];
 					idx = tag.IndexOf ("B");
 					if (idx >= 0) {
-						this.phPreseWatermarkBMPs[ridx].hBMPBody = (Bitmap)Bitmap.FromFile (ent);
+						this.phPresetWatermarkBMPs[ridx].hBMPBody = (Bitmap)Bitmap.FromFile (ent);
 					}
 					idx = tag.IndexOf ("C");
 					if (idx >= 0) {
-						this.phPreseWatermarkBMPs[ridx].hBMPCloth = (Bitmap)Bitmap.FromFile (ent);
+						this.phPresetWatermarkBMPs[ridx].hBMPCloth = (Bitmap)Bitmap.FromFile (ent);
 					}
 					idx = tag.IndexOf ("D");
 					if (idx >= 0) {
-						this.phPreseWatermarkBMPs[ridx].hBMPDouble = (Bitmap)Bitmap.FromFile (ent);
+						this.phPresetWatermarkBMPs[ridx].hBMPDouble = (Bitmap)Bitmap.FromFile (ent);
 					}
 				}
 			}
@@ -122,13 +122,13 @@ namespace usaconv2 {
 				Bitmap tmphBMP = null;
 				switch (type) {
 				case EPresetType.Body:
-					tmphBMP = this.phPreseWatermarkBMPs [i].hBMPBody;
+					tmphBMP = this.phPresetWatermarkBMPs [i].hBMPBody;
 					break;
 				case EPresetType.Cloth:
-					tmphBMP = this.phPreseWatermarkBMPs [i].hBMPCloth;
+					tmphBMP = this.phPresetWatermarkBMPs [i].hBMPCloth;
 					break;
 				case EPresetType.Double:
-					tmphBMP = this.phPreseWatermarkBMPs [i].hBMPDouble;
+					tmphBMP = this.phPresetWatermarkBMPs [i].hBMPDouble;
 					break;
 				default:
 					//Nothing to do

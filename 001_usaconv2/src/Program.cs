@@ -121,7 +121,7 @@ namespace usaconv2
 		/*---------------------------------------------------------------------------*
 		 *  StudioXMLを変換する
 		 *---------------------------------------------------------------------------*/
-		public static void ConvertStudioXMLtoPNG(List<string> hListStduio, List<string> hListStudioEx, string pszOptionalOutputDirectory)
+		public static void ConvertStudioXMLtoPNG(List<string> hListStudio, List<string> hListStudioEx, string pszOptionalOutputDirectory)
 		{
 			//拡張XML情報保存テーブルを作る
 			Dictionary<string, string> hTableStudioEx = new Dictionary<string, string>();
@@ -137,7 +137,7 @@ namespace usaconv2
 			{
 				StudioXML hTarget = new StudioXML();
 
-				foreach (string path in hListStduio) {
+				foreach (string path in hListStudio) {
 					Console.WriteLine("[StudioModeXML -> PNG]: {0}                  {1}"
 						, Path.GetFileName(path), Path.GetDirectoryName(path));
 
@@ -295,7 +295,7 @@ namespace usaconv2
 					// Each extension file attaches to the first preset that accepts it; the loop
 					// exits early on success.
 					for (i = 0; i < hPresetFiles.Length; i++) {
-						bool r = hPresetFiles[i].AttachExtraPreseFile(path);
+						bool r = hPresetFiles[i].AttachExtraPresetFile(path);
 						if (r == true) {
 							//添付に成功したら次のスライダーPresetファイルへ
 							break;

@@ -195,7 +195,7 @@ namespace usaconv2 {
 		/// Reverse of the serializer in CreateUSAConvDataChunk: four 4-byte fields then the
 		/// compressed body; pnData must be at least 16 bytes.
 		/// </summary>
-		protected void AttachUSAonvDataChunkMetaData () {
+		protected void AttachUSAConvDataChunkMetaData () {
 			int cursor = 0;
 			this.nDataIndex = System.BitConverter.ToInt32 (this.pnData, cursor);
 			cursor += 4;
@@ -240,7 +240,7 @@ namespace usaconv2 {
 			string flg = fields[2].Substring (0, 1);
 			
 			//Setting other params from extracting data
-			this.AttachUSAonvDataChunkMetaData ();
+			this.AttachUSAConvDataChunkMetaData ();
 			
 			//Validating 
 			if (this.nDataType != temp) {

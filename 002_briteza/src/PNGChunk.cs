@@ -135,12 +135,12 @@ namespace briteza
         {
             int index = offset;
             int boundary = 0;
-            byte[] hTmp = new byte[sizeof(uint)];
-            boundary = index + hTmp.Length;
+            byte[] pnLengthBuf = new byte[sizeof(uint)];
+            boundary = index + pnLengthBuf.Length;
             if (boundary > buf.Length) return true;
-            Buffer.BlockCopy(buf, index, hTmp, 0, hTmp.Length);
-            hTmp = hTmp.Reverse().ToArray();
-            nLength = BitConverter.ToUInt32(hTmp, 0);
+            Buffer.BlockCopy(buf, index, pnLengthBuf, 0, pnLengthBuf.Length);
+            pnLengthBuf = pnLengthBuf.Reverse().ToArray();
+            nLength = BitConverter.ToUInt32(pnLengthBuf, 0);
 
             index = boundary;
             // The sum is done as long so that a huge declared length cannot overflow int and slip

@@ -118,7 +118,7 @@ namespace briteza
 
             // ＰＮＧファイル及び、追加のセーブメッセージＸＭＬ以外は標準処理を当てるための処理なので
             // それ以外のファイルはここの処理の後でリストに入れ替える
-            List<String> fileListStandad = new List<string>();
+            List<String> fileListStandard = new List<string>();
             List<String> fileListExtra = new List<string>();
             List<String> fileListPng = new List<string>();
             foreach (String file in fileList)
@@ -137,7 +137,7 @@ namespace briteza
                     }
                     else
                     {
-                        fileListStandad.Add(file);
+                        fileListStandard.Add(file);
                     }
                 }
                 else if (extension == "png")
@@ -147,18 +147,18 @@ namespace briteza
             }
 
             // ３種類の形式の中から、フォルダスキャンなどで重複したとしてもここで処理から外す
-            Dictionary<string, StudioExCleaner> studiioExes = new Dictionary<string, StudioExCleaner>();
+            Dictionary<string, StudioExCleaner> studioExes = new Dictionary<string, StudioExCleaner>();
             // Cleaners are keyed by file hash, so the same data reached through several arguments
             // or folders is processed once. All standard files are registered before any extra
             // file, so an extra file can find its partner whatever order the arguments came in.
-            foreach (String file in fileListStandad)
+            foreach (String file in fileListStandard)
             {
                 string hash = StudioExCleaner.GetStudioExFileHash(file);
-                bool existHash = studiioExes.ContainsKey(hash);
+                bool existHash = studioExes.ContainsKey(hash);
                 if (existHash)
                 {
                     // A true result is reported here as a duplicate and the file is skipped.
-                    bool result = studiioExes[hash].AttachFile(file, StudioExCleaner.ESourceFileType.Standard);
+                    bool result = studioExes[hash].AttachFile(file, StudioExCleaner.ESourceFileType.Standard);
                     if (result)
                     {
                         Console.ForegroundColor = ConsoleColor.Yellow;
@@ -173,7 +173,7 @@ namespace briteza
                 {
                     StudioExCleaner studioEx = new StudioExCleaner(flgOptionRemovePreset);
                     studioEx.AttachFile(file, StudioExCleaner.ESourceFileType.Standard);
-                    studiioExes.Add(hash, studioEx);
+                    studioExes.Add(hash, studioEx);
                 }
             }
 
@@ -182,10 +182,10 @@ namespace briteza
             foreach (String file in fileListExtra)
             {
                 string hash = StudioExCleaner.GetStudioExFileHash(file);
-                bool existHash = studiioExes.ContainsKey(hash);
+                bool existHash = studioExes.ContainsKey(hash);
                 if (existHash)
                 {
-                    bool result = studiioExes[hash].AttachFile(file, StudioExCleaner.ESourceFileType.Extra);
+                    bool result = studioExes[hash].AttachFile(file, StudioExCleaner.ESourceFileType.Extra);
                     if (result)
                     {
                         Console.ForegroundColor = ConsoleColor.Yellow;
@@ -203,8 +203,8 @@ namespace briteza
                 }
             }
 
-            List<StudioExCleaner> studiioExList = new List<StudioExCleaner>();
-            studiioExList.AddRange(studiioExes.Values);
+            List<StudioExCleaner> studioExList = new List<StudioExCleaner>();
+            studioExList.AddRange(studioExes.Values);
 
             // PNG files skip the hash dedup, so the same PNG given twice is cleaned and written
             // twice.
@@ -212,11 +212,11 @@ namespace briteza
             {
                 StudioExCleaner studioEx = new StudioExCleaner(flgOptionRemovePreset);
                 studioEx.AttachFile(file, StudioExCleaner.ESourceFileType.PNG);
-                studiioExList.Add(studioEx);
+                studioExList.Add(studioEx);
             }
 
             // 処理とコンソールへの表示
-            foreach (StudioExCleaner studioEx in studiioExList)
+            foreach (StudioExCleaner studioEx in studioExList)
             {
                 studioEx.Cleanup();
                 // null is passed as the output argument for every file.

@@ -86,7 +86,7 @@ namespace briteza
                 // 拡張プリセット情報は /p 指定時のみ残す
                 if (!flgRemovePreset)
                 {
-                    pszStudioExXMLText = hUSAConvPNG.GetStduioExXMLText();
+                    pszStudioExXMLText = hUSAConvPNG.GetStudioExXMLText();
                 }
                 return;
             }

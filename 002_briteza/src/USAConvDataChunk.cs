@@ -170,7 +170,7 @@ namespace briteza
             return input;
         }
         /// ---------------------------------------------------------------------------------------------
-        protected void AttachUSAonvDataChunkMetaData()
+        protected void AttachUSAConvDataChunkMetaData()
         {
             int offset = 0;
             nDataIndex = BitConverter.ToInt32(pnData, offset);
@@ -216,7 +216,7 @@ namespace briteza
             // data is empty.
             nExpectRawDataSize = InlineParser.ToUInt(hStrs[1].Replace("S", ""));
             string hCheck = hStrs[2].Substring(0, 1);
-            AttachUSAonvDataChunkMetaData();
+            AttachUSAConvDataChunkMetaData();
             if (nDataType != elementTypeID) return true;
             if (hCheck != DataTypeFlg) return true;
             return false;
@@ -282,7 +282,7 @@ namespace briteza
         }
         /// ---------------------------------------------------------------------------------------------
         protected string GetOutputStudioXMLFilePath(string pszMasterPNGFilePath){
-            int defaultTypeCount = 3;       
+            int fieldCount = 3;       
             string str = pszMasterPNGFilePath;
             var flg = true;
             // Extensions are removed one at a time until no dot is left. For example,
@@ -294,26 +294,26 @@ namespace briteza
                 if (index < 0) flg = false;
             }
 
-            string[] hList_ = str.Split('_');
-            string[] hList;
+            string[] hFields = str.Split('_');
+            string[] hReadFields;
             // Missing parts are filled with "XX", so "a" gives SaveData_XX_XX.xml. Parts after the
             // third are ignored.
-            if (hList_.Length < defaultTypeCount)
+            if (hFields.Length < fieldCount)
             {
-                hList = hList_;
-                hList_ = new string[defaultTypeCount];
+                hReadFields = hFields;
+                hFields = new string[fieldCount];
                 int i;
-                for (i = 0; i < hList.Length; i++)
+                for (i = 0; i < hReadFields.Length; i++)
                 {
-                    hList_[i] = hList[i];
+                    hFields[i] = hReadFields[i];
                 }
-                for (; i < hList_.Length; i++)
+                for (; i < hFields.Length; i++)
                 {
-                    hList_[i] = "XX";
+                    hFields[i] = "XX";
                 }
             }
 
-            str = string.Format("SaveData_{0}_{1}.xml", hList_[1], hList_[2]);
+            str = string.Format("SaveData_{0}_{1}.xml", hFields[1], hFields[2]);
             str = Path.GetDirectoryName(pszMasterPNGFilePath) + "\\" + str;
             return str;
         }

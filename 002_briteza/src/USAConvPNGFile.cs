@@ -81,7 +81,7 @@ namespace briteza
 		/// fills phChunks and resets flgEnableWatermark, so every public entry point calls it
 		/// first.
 		/// </summary>
-		protected EUSAConvPNGFileType ParthPNGFileType() {
+		protected EUSAConvPNGFileType ParsePNGFileType() {
 			EUSAConvPNGFileType eFileType = EUSAConvPNGFileType.Unknown; ;
 			flgEnableWatermark = false;
 			phChunks = hListChunks.ToArray();
@@ -139,7 +139,7 @@ namespace briteza
 		/// <returns></returns>
 		public bool Deconvert(string pszOptionalOutputDirectory) {
 
-			EUSAConvPNGFileType eType = ParthPNGFileType();
+			EUSAConvPNGFileType eType = ParsePNGFileType();
 			if (eType == EUSAConvPNGFileType.Unknown) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return true; //エラー終了
@@ -461,7 +461,7 @@ namespace briteza
 		/// <returns></returns>
 		public string GetStudioXMLText() {
 
-			EUSAConvPNGFileType eType = ParthPNGFileType();
+			EUSAConvPNGFileType eType = ParsePNGFileType();
 			if (eType == EUSAConvPNGFileType.Unknown) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了
@@ -554,9 +554,9 @@ namespace briteza
 		/// 拡張プリセットXMLのテキストを返却します。
 		/// </summary>
 		/// <returns></returns>
-		public string GetStduioExXMLText() {
+		public string GetStudioExXMLText() {
 
-			EUSAConvPNGFileType eType = ParthPNGFileType();
+			EUSAConvPNGFileType eType = ParsePNGFileType();
 			if (eType == EUSAConvPNGFileType.Unknown) {
 				ErrorMessage.ShowErrorMessage("処理対象外のファイルです。");
 				return string.Empty; //エラー終了

@@ -79,7 +79,7 @@ namespace briteza
                     index = posStr.IndexOf("B");
                     if (index >= 0) flgWatermarkVerPos = EWatermarkVerPos.Bottom;
 
-                    int i = IndexConvetor(flgWatermarkHolPos, flgWatermarkVerPos);
+                    int i = IndexConverter(flgWatermarkHolPos, flgWatermarkVerPos);
                     // Two files that resolve to the same slot overwrite each other; the last one
                     // listed by Directory.GetFiles wins.
                     pflgEnableWatermark[i] = true;
@@ -91,7 +91,7 @@ namespace briteza
         }
 
         /// -----------------------------------------------------------------------------------------
-        protected int IndexConvetor(EWatermarkHolPos hol, EWatermarkVerPos ver)
+        protected int IndexConverter(EWatermarkHolPos hol, EWatermarkVerPos ver)
         {
             int ret = 0;
             switch (hol)
@@ -131,7 +131,7 @@ namespace briteza
                 if (pflgEnableWatermark[i])
                 {
                     // The column and row come back out of the slot index, the reverse of
-                    // IndexConvetor.
+                    // IndexConverter.
                     var col = i % 3;
                     var row = i / 3;
                     switch (col)

@@ -35,14 +35,14 @@ public class JobTests
 		Assert.Contains("完了", output);
 		USAConvPNGFile hPNG = ReadPng(Path.Combine(dir, "s_01_02_Ro_om_.xml.png"));
 		Assert.Equal(File.ReadAllText(save), hPNG.GetStudioXMLText());
-		Assert.Equal("", hPNG.GetStduioExXMLText());
+		Assert.Equal("", hPNG.GetStudioExXMLText());
 
 		string dirP = Tool.NewDir();
 		save = MakeSave(dirP, "s_01_02.xml", "Ro/om?");
 		Tool.Run(Exe, null, "/p", save, save + ".extension.xml");
 		hPNG = ReadPng(Path.Combine(dirP, "s_01_02_Ro_om_.xml.png"));
 		Assert.Equal(File.ReadAllText(save), hPNG.GetStudioXMLText());
-		Assert.Equal(Ext, hPNG.GetStduioExXMLText());
+		Assert.Equal(Ext, hPNG.GetStudioExXMLText());
 	}
 
 	[Fact]
@@ -89,7 +89,7 @@ public class JobTests
 		Assert.Equal(1, Tool.Count(output, "重複エラー"));
 		Assert.Equal(1, Tool.Count(output, "完了"));
 		Assert.DoesNotContain("lone", output);
-		Assert.Equal("", ReadPng(save + ".png").GetStduioExXMLText());
+		Assert.Equal("", ReadPng(save + ".png").GetStudioExXMLText());
 	}
 
 	[Fact]
