@@ -221,14 +221,14 @@ namespace usaconv2
 			USAConvTableChunk hTable = new USAConvTableChunk();
 			USAConvDataChunk hPresetData = new USAConvDataChunk();
 			// The preset is stored as raw bytes, while the extension is stored as text.
-			hPresetData.CreateUSAConvDataChunk(pszInsidePNGSectionName_Preset, 1, 2, 0x40000000u, pnMasterPresetBuf);
+			hPresetData.CreateUSAConvDataChunk(pszInsidePNGSectionName_Preset, 1, USAConvDataChunk.TYPE_Preset, USAConvDataChunk.FLG_Compress, pnMasterPresetBuf);
 			hTable.AppendDataChunk(hPresetData);
 
 			//拡張スライダー情報があればつける
 			USAConvDataChunk hExtPresetData = null;
 			if (pszExtraPresetText != string.Empty) {
 				hExtPresetData = new USAConvDataChunk();
-				hExtPresetData.CreateUSAConvDataChunk(pszInsidePNGSectionName_ExtPreset, 2, 3, 0xC0000000u, pszExtraPresetText);
+				hExtPresetData.CreateUSAConvDataChunk(pszInsidePNGSectionName_ExtPreset, 2, USAConvDataChunk.TYPE_ExtPreset, USAConvDataChunk.FLG_TextData | USAConvDataChunk.FLG_Compress, pszExtraPresetText);
 				hTable.AppendDataChunk(hExtPresetData);
 			}
 

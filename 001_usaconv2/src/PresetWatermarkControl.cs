@@ -30,8 +30,8 @@ namespace usaconv2 {
 			this.flgEnableWatermark = false;
 			// Nine slots, one per horizontal and vertical pair; slot index comes from
 			// IndexConverter.
-			this.pflgEnableWatermark = new bool[9];
-			this.phPresetWatermarkBMPs = new SPresetBitmaps[9];
+			this.pflgEnableWatermark = new bool[nWatermarkPositionCount];
+			this.phPresetWatermarkBMPs = new SPresetBitmaps[nWatermarkPositionCount];
 			
 			for (int i = 0; i < this.phPresetWatermarkBMPs.Length; i++) {
 				this.phPresetWatermarkBMPs[i].hBMPBody = null;

@@ -116,13 +116,13 @@ namespace usaconv2
 			// The numeric arguments and flags differ between the master chunk and the extension
 			// chunk. Keep them paired with their section names, because restore reads back these
 			// exact values.
-			hMasterData.CreateUSAConvDataChunk(pszInsidePNGSectionName_StudioXML, 1, 1, 0xC0000000u, pszMasterSourceText);
+			hMasterData.CreateUSAConvDataChunk(pszInsidePNGSectionName_StudioXML, 1, USAConvDataChunk.TYPE_StudioXML, USAConvDataChunk.FLG_TextData | USAConvDataChunk.FLG_Compress, pszMasterSourceText);
 			hTable.AppendDataChunk(hMasterData);
 
 			//拡張セーブファイルがあればつける
 			if (pszExtensionSourceText != string.Empty) {
 				USAConvDataChunk hExtensionData = new USAConvDataChunk();
-				hExtensionData.CreateUSAConvDataChunk(pszInsidePNGSectionName_StudioExXML, 2, 7, 0xC0000000u, pszExtensionSourceText);
+				hExtensionData.CreateUSAConvDataChunk(pszInsidePNGSectionName_StudioExXML, 2, USAConvDataChunk.TYPE_StudioExXML, USAConvDataChunk.FLG_TextData | USAConvDataChunk.FLG_Compress, pszExtensionSourceText);
 				hTable.AppendDataChunk(hExtensionData);
 			}
 

@@ -162,12 +162,12 @@ namespace briteza
 
             USAConvTableChunk hTable = new USAConvTableChunk();
             USAConvDataChunk hMasterData = new USAConvDataChunk();
-            hMasterData.CreateUSAConvDataChunk(USAConvDataChunk.pszInsidePNGSectionName_StudioXML, 1, USAConvDataChunk.TYPE_StudioXML, 0xC0000000u, pszStudioXMLText);
+            hMasterData.CreateUSAConvDataChunk(USAConvDataChunk.pszInsidePNGSectionName_StudioXML, 1, USAConvDataChunk.TYPE_StudioXML, USAConvDataChunk.FLG_TextData | USAConvDataChunk.FLG_Compress, pszStudioXMLText);
             hTable.AppendDataChunk(hMasterData);
             if (pszStudioExXMLText.Length > 0)
             {
                 USAConvDataChunk hExtensionData = new USAConvDataChunk();
-                hExtensionData.CreateUSAConvDataChunk(USAConvDataChunk.pszInsidePNGSectionName_StudioExXML, 2, USAConvDataChunk.TYPE_StudioExXML, 0xC0000000u, pszStudioExXMLText);
+                hExtensionData.CreateUSAConvDataChunk(USAConvDataChunk.pszInsidePNGSectionName_StudioExXML, 2, USAConvDataChunk.TYPE_StudioExXML, USAConvDataChunk.FLG_TextData | USAConvDataChunk.FLG_Compress, pszStudioExXMLText);
                 hTable.AppendDataChunk(hExtensionData);
             }
             hTable.CreateUSAConvTable("usaconv2", GlobalDef.hWatermarkStudioXML.EnableWatermark);
