@@ -33,7 +33,7 @@ namespace usaconv2 {
 			}
 			// Final inversion of the initial 0xFFFFFFFF register. Result bytes are in machine byte
 			// order, not the big-endian order PNG stores.
-			uint crc = (uint)(crc32 ^ 0xFFFFFFFF);
+			uint crc = crc32 ^ 0xFFFFFFFF;
 			byte[] l32 = BitConverter.GetBytes (crc);
 			return l32;
 		}

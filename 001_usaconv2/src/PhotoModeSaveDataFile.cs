@@ -121,10 +121,8 @@ namespace usaconv2
 
 		public void ConvertToPNG(string output)
 		{
-			string pszOutputFile = output;
-
 			// Requires a successful Parse first; otherwise hPNGFile is null.
-			hPNGFile.WritePNGFile(pszOutputFile);
+			hPNGFile.WritePNGFile(output);
 		}
 
 

@@ -40,8 +40,7 @@ namespace usaconv2 {
 			}
 			
 			//Search files 
-			string fsearch = this.pszWatermarkSearchFilter_Preset;
-			string[] files = System.IO.Directory.GetFiles (target, fsearch);
+			string[] files = System.IO.Directory.GetFiles (target, this.pszWatermarkSearchFilter_Preset);
 			
 			foreach (var ent in files) {
 				string fname = System.IO.Path.GetFileNameWithoutExtension (ent);

@@ -117,8 +117,8 @@ namespace usaconv2 {
 			this.pnHeader = this.hEnc.GetBytes (PNGFile.PNGChunkHeader_PriUSAConvData);
 			// 16 bytes of metadata (index, type, primary flags, secondary flags, 4 bytes each)
 			// precede the compressed data.
-			this.nLength = (uint)(this.pnElementDataBuf.Length + (int)16);
-			this.pnData = new byte[(int)this.nLength];
+			this.nLength = (uint)(this.pnElementDataBuf.Length + 16);
+			this.pnData = new byte[this.nLength];
 			
 			//Metadata chunk serializer 
 			int cursor = 0;

@@ -146,7 +146,6 @@ namespace briteza
             // The sum is done as long so that a huge declared length cannot overflow int and slip
             // past the bounds check.
             if ((long)index + nLength + sizeof(uint) + sizeof(uint) > buf.Length) return true;
-            boundary = index + ((int)nLength) + sizeof(uint) +sizeof(uint);
             // The tag is always read as 4 bytes, which is the PNG tag width.
             pnHeader = new byte[sizeof(uint)];
             Buffer.BlockCopy(buf, index, pnHeader, 0, pnHeader.Length);

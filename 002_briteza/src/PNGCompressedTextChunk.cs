@@ -64,7 +64,7 @@ namespace briteza
         /// ---------------------------------------------------------------------------------------------
         public string[] GetText()
         {
-            var hList = new string[2]; ;
+            var hList = new string[2];
             int i, end = -1;
             for(i=0; i<pnData.Length; i++){
                 if (pnData[i] == 0x0)

@@ -236,7 +236,6 @@ namespace briteza
 			}
 			// Chunks whose tag is not in ppszEnableTags are discarded. The default list keeps only
 			// IHDR, IDAT and IEND.
-			hListChunks = new List<PNGChunk>();
 			hListChunks = listChunks;
 		}
 

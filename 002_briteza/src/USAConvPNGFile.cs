@@ -82,7 +82,7 @@ namespace briteza
 		/// first.
 		/// </summary>
 		protected EUSAConvPNGFileType ParsePNGFileType() {
-			EUSAConvPNGFileType eFileType = EUSAConvPNGFileType.Unknown; ;
+			EUSAConvPNGFileType eFileType = EUSAConvPNGFileType.Unknown;
 			flgEnableWatermark = false;
 			phChunks = hListChunks.ToArray();
 			bool bErr = phChunks[phChunks.Length - 2].CheckChunkHeader(PNGFile.PNGChunkHeader_ExtCompressedText);
@@ -309,7 +309,7 @@ namespace briteza
 				buflength += (UInt32)(pnPNGHeader.Length);
 			
 				//バッファに流し込む
-				byte[] buffer = new byte[(long)buflength];
+				byte[] buffer = new byte[buflength];
 				int pos = 0;
 				Buffer.BlockCopy(pnPNGHeader, 0, buffer, pos, pnPNGHeader.Length);
 				pos += pnPNGHeader.Length;

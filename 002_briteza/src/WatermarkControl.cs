@@ -53,8 +53,7 @@ namespace briteza
 
             // Files are matched by the "zd_wms_*.png" pattern, so the third underscore-separated
             // part of the name carries the position letters.
-            var searchFilter = pszWatermarkSearchFilter_StudioXML;
-            var fileList = Directory.GetFiles(target, searchFilter);
+            var fileList = Directory.GetFiles(target, pszWatermarkSearchFilter_StudioXML);
             foreach (var file in fileList)
             {
                 var wmname = Path.GetFileNameWithoutExtension(file);
@@ -112,7 +111,7 @@ namespace briteza
                     ret += 3; break;
                 case EWatermarkVerPos.Top:
                 default:
-                    ret += +0; break;
+                    ret += 0; break;
             }
             return ret;
         }
