@@ -185,26 +185,26 @@ namespace briteza
 			List<PNGChunk> listChunks = new List<PNGChunk>();
 			int nIDATSize = 0;
 			List<byte[]> listIDATBufs = new List<byte[]>();
-			foreach (var chunks in hListChunks) {
+			foreach (var chunk in hListChunks) {
 
 				bool flgEnableChunk = false;
 				foreach (var tag in ppszEnableTags) {
-					bool bErr = chunks.CheckChunkHeader(tag);
-					if (bErr) {
+					bool flgMatch = chunk.CheckChunkHeader(tag);
+					if (flgMatch) {
 						flgEnableChunk = true;
 						break;
 					}
 				}
 
 				//IDAT結合処理
-				bool flgCurrentDataIDAT = chunks.CheckChunkHeader(PNGChunkHeader_GenImageData);
+				bool flgCurrentDataIDAT = chunk.CheckChunkHeader(PNGChunkHeader_GenImageData);
 
 				// When the run of IDATs ends, the merged chunk goes out first and the current
 				// chunk follows it if its tag is enabled. The buffers and size are then reset, so a
 				// second IDAT run is merged on its own.
 				if (flgOutPutIDAT) {
 					if (flgCurrentDataIDAT) {
-						byte[] pnBuf =  chunks.Data;
+						byte[] pnBuf =  chunk.Data;
 						listIDATBufs.Add(pnBuf);
 						nIDATSize += pnBuf.Length;
 					}else{
@@ -220,17 +220,17 @@ namespace briteza
 						listIDATBufs = new List<byte[]>();
 						nIDATSize = 0;
 						if (flgEnableChunk) {
-							listChunks.Add(chunks);
+							listChunks.Add(chunk);
 						}
 					}
 				} else {
 					if (flgCurrentDataIDAT) {
-						byte[] pnBuf =  chunks.Data;
+						byte[] pnBuf =  chunk.Data;
 						listIDATBufs.Add(pnBuf);
 						nIDATSize += pnBuf.Length;
 						flgOutPutIDAT = true;
 					} else if (flgEnableChunk) {
-						listChunks.Add(chunks);
+						listChunks.Add(chunk);
 					}
 				}
 			}

@@ -187,8 +187,8 @@ namespace briteza
 			if (ppszArray2[1][0] != 'C') {
 				return true;
 			}
-			int nComment = InlineParser.ToInt(ppszArray2[1].Replace("C", ""));
-			if (nComment != 1) {
+			int nFileNum = InlineParser.ToInt(ppszArray2[1].Replace("C", ""));
+			if (nFileNum != 1) {
 				return true;
 			}
 			if (ppszArray2.Length == 3) {
@@ -267,7 +267,7 @@ namespace briteza
 		}
 
 		
-		protected bool DeConvertVer100(EUSAConvPNGFileType flgFileType, string pszOptionalOutputDirectory) {
+		protected bool DeConvertVer100(EUSAConvPNGFileType eFileType, string pszOptionalOutputDirectory) {
 
 			// In Ver1.0 the StudioXML zTXt sits right before the table chunk, which makes it third
 			// from the end. Its first text field must be "USAConvStudioXML".
@@ -295,7 +295,7 @@ namespace briteza
 			// A watermarked file writes the stored XML as is. Otherwise the image stripped of its
 			// embedded chunks is Base64 encoded and inserted just before "</Thumbnail>" in the
 			// XML.
-			if( flgFileType == EUSAConvPNGFileType.USAConv2Ver100withWatermark ){
+			if( eFileType == EUSAConvPNGFileType.USAConv2Ver100withWatermark ){
 				File.WriteAllText(outputfilename, pszText, hEnc);
 			}else{
 				//タグを外して再出力
@@ -383,8 +383,8 @@ namespace briteza
 				if (ppszArray2[1].IndexOf("S") != 0) {
 					return -1;
 				}
-				int nFlagment = InlineParser.ToInt(ppszArray2[1].Replace("S", ""));
-				if (nFlagment == 0) {
+				int nFragmentSize = InlineParser.ToInt(ppszArray2[1].Replace("S", ""));
+				if (nFragmentSize == 0) {
 					return -1;
 				}
 			}
@@ -416,8 +416,8 @@ namespace briteza
 			
 			for (int i = 0; i < hDataChunks.Length; i++) {
 				int pos = phChunks.Length - 2 - 1 - i;
-				bool bErr = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
-				if (!bErr) {
+				bool flgMatch = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
+				if (!flgMatch) {
 					ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
 					return true; //エラー終了
 				}
@@ -491,8 +491,8 @@ namespace briteza
 			
 			for (int i = 0; i < hDataChunks.Length; i++) {
 				int pos = phChunks.Length - 2 - 1 - i;
-				bool bErr = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
-				if (!bErr) {
+				bool flgMatch = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
+				if (!flgMatch) {
 					ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
 					return string.Empty; //エラー終了
 				}
@@ -526,7 +526,7 @@ namespace briteza
 		/// Ver1.0 のStudioXMLファイルのテキストを返却します。DeConvertVer100 が書き出すものと同じく、
 		/// ウォーターマーク無しならPNG画像を Thumbnail に戻します。
 		/// </summary>
-		protected string GetStudioXMLTextVer100(EUSAConvPNGFileType flgFileType) {
+		protected string GetStudioXMLTextVer100(EUSAConvPNGFileType eFileType) {
 			PNGChunk hChunk = phChunks[phChunks.Length - 2 - 1];
 			string [] ppszText = hChunk.CheckChunkHeader(PNGFile.PNGChunkHeader_ExtCompressedText) ? new PNGCompressedTextChunk(hChunk).GetText() : null;
 			if (ppszText == null || ppszText[0] != "USAConvStudioXML") {
@@ -534,7 +534,7 @@ namespace briteza
 				return string.Empty; //エラー終了
 			}
 			string pszText = ppszText[1];
-			if (flgFileType == EUSAConvPNGFileType.USAConv2Ver100noWatermark) {
+			if (eFileType == EUSAConvPNGFileType.USAConv2Ver100noWatermark) {
 				//タグを外した画像を作り、チャンクは元に戻す
 				List<PNGChunk> hListSave = hListChunks;
 				RemoveInsideFileSection(1);
@@ -587,8 +587,8 @@ namespace briteza
 			
 			for (int i = 0; i < hDataChunks.Length; i++) {
 				int pos = phChunks.Length - 2 - 1 - i;
-				bool bErr = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
-				if (!bErr) {
+				bool flgMatch = phChunks[pos].CheckChunkHeader(PNGFile.PNGChunkHeader_PriUSAConvData);
+				if (!flgMatch) {
 					ErrorMessage.ShowErrorMessage("変換可能なファイルではありません。");
 					return string.Empty; //エラー終了
 				}

@@ -120,13 +120,13 @@ namespace briteza
         /// <returns>Utf８文字列</returns>
         public static string DecompressText(byte[] source)
         {
-            byte[] pbDecompressd = DecompressBinary(source);
+            byte[] pbDecompressed = DecompressBinary(source);
 
             // ＵＴＦ－８のバイト配列を文字変換
             Encoding encUtf8 = Encoding.GetEncoding("UTF-8");
             // The bytes are decoded as UTF-8 to match CompressText; data compressed from another
             // encoding would decode wrongly.
-            string retvalWideString = encUtf8.GetString(pbDecompressd);
+            string retvalWideString = encUtf8.GetString(pbDecompressed);
 
             return retvalWideString;
         } // DecompressText

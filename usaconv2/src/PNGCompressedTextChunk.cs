@@ -48,12 +48,12 @@ namespace usaconv2
 
 		public string GetKeyword()
 		{
-			int nullesIndex;
+			int nullIndex;
 			// If there is no NUL, all the data is taken as the keyword.
 			int keywordLength = pnData.Length;
-			for (nullesIndex = 0; nullesIndex < pnData.Length; nullesIndex++) {
-				if (pnData[nullesIndex] == 0) {
-					keywordLength = nullesIndex;
+			for (nullIndex = 0; nullIndex < pnData.Length; nullIndex++) {
+				if (pnData[nullIndex] == 0) {
+					keywordLength = nullIndex;
 					break;
 				}
 			}
@@ -71,31 +71,31 @@ namespace usaconv2
 			string[] str = new string[2];
 
 			//キーワードテキストの終了文字を探す
-			int nullesIndex = -1;
+			int nullIndex = -1;
 
 			int i;
 			for (i = 0; i < pnData.Length; i++) {
 				if (pnData[i] == 0) {
-					nullesIndex = i;
+					nullIndex = i;
 					break;
 				}
 			}
 
 			//このまま見つからんかったら全部素テキストやし
-			if (nullesIndex < 0) {
+			if (nullIndex < 0) {
 				str[0] = string.Empty;
 				str[1] = hEnc.GetString(pnData);
 
-			} else if (nullesIndex + 2 > pnData.Length) {
+			} else if (nullIndex + 2 > pnData.Length) {
 				//圧縮方式のバイトが無ければテキストは読めない
 				return null;
 			} else {
-				byte[] keyword = new Byte[nullesIndex];
+				byte[] keyword = new Byte[nullIndex];
 				// This skips the NUL and the method byte.
-				byte[] data = new Byte[pnData.Length - nullesIndex - 2];	//2 = prefix
+				byte[] data = new Byte[pnData.Length - nullIndex - 2];	//2 = prefix
 
 				Buffer.BlockCopy(pnData, 0, keyword, 0, keyword.Length);
-				Buffer.BlockCopy(pnData, nullesIndex + 2, data, 0, data.Length);
+				Buffer.BlockCopy(pnData, nullIndex + 2, data, 0, data.Length);
 
 				str[0] = hEnc.GetString(keyword);
 				str[1] = ZLibCompresser.DecompressText(data);

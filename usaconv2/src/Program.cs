@@ -10,7 +10,7 @@ namespace usaconv2
 	/// </summary>
 	class Program
 	{
-		static string pszProcessPass;
+		static string pszProcessPath;
 
 		static string pszFileName;
 
@@ -64,7 +64,7 @@ namespace usaconv2
 				}
 
 				//ファイル情報を取りあえず保存しておく
-				pszProcessPass = Path.GetFullPath(path);
+				pszProcessPath = Path.GetFullPath(path);
 				pszFileName = Path.GetFileName(path);
 				pszDirectoryName = Path.GetDirectoryName(path);
 				pszFileExtension = Path.GetExtension(path).Replace(".", "").ToLower();
